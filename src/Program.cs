@@ -444,9 +444,9 @@ namespace SCVMMSensor
             }
 
             int statusCode_CN;
-            // If data[11] has nothing after its colon, or is blank, the code is 3 regardless of
-            // data[7].
-            if (string.IsNullOrEmpty(data[11].Substring(data[11].IndexOf(':') + 1).Trim()))
+            // If HostCluster (data[10]) has nothing after its colon, the host is in no cluster and
+            // the code is 3 regardless of data[7].
+            if (string.IsNullOrEmpty(data[10].Substring(data[10].IndexOf(':') + 1).Trim()))
             {
                 statusCode_CN = 3;
             }
@@ -600,7 +600,7 @@ namespace SCVMMSensor
             Console.WriteLine("  <result>");
             Console.WriteLine("    <channel>Free Space</channel>");
             Console.WriteLine("    <float>1</float>");
-            Console.WriteLine("    <value>{0}</value>", 100 * freeSpace / (freeSpace + capacity));
+            Console.WriteLine("    <value>{0}</value>", 100 * freeSpace / capacity);
             Console.WriteLine("  </result>");
             Console.WriteLine("  <text>OK</text>");
             Console.WriteLine("</prtg>");
