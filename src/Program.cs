@@ -146,10 +146,10 @@ namespace SCVMMSensor
                         break;
                 }
             }
-            catch (ArgumentException ex)
+            catch (ArgumentException ex) when (!(ex is ArgumentOutOfRangeException))
             {
-                // Every ArgumentException from the try block produces this message, including
-                // ArgumentOutOfRangeException raised while reading results.
+                // An ArgumentOutOfRangeException raised while reading results is reported with its
+                // own message by the generic catch.
                 PrintError("Could not find matching Hostname");
             }
             catch (Exception ex)
@@ -174,7 +174,7 @@ namespace SCVMMSensor
             // items.
             string[] data = runRequest("Get-VM | Sort-Object HostName, Status, Name | fl ID, Name, Status, HostName, ObjectType", runspace);
 
-            Console.WriteLine("echo <?xml version=\"1.0\" encoding=\"Windows-1252\" ?>");
+            Console.WriteLine("<?xml version=\"1.0\" encoding=\"Windows-1252\" ?>");
             Console.WriteLine("<prtg>");
             for (int i = 0; i < ((data.Count() - 5) / 6); i++)
             {

@@ -90,6 +90,7 @@ namespace SCVMMSensor.Tests
             (int exitCode, string output) = Sensor.Run(Host, Sensor.User, Sensor.Pass, "-act=ListVMs");
 
             Assert.Equal(0, exitCode);
+            Assert.StartsWith("<?xml version=\"1.0\" encoding=\"Windows-1252\" ?>", output);
             Assert.Equal(new[] { "db01", "web01", "test01", "app01" }, Sensor.Values(output, "name"));
             Assert.Equal(new[] { "Running", "Running", "PowerOff", "Saved" }, Sensor.Values(output, "status"));
             Assert.Equal(new[] { "hv01.example.com", "hv01.example.com", "hv02.example.com", "hv02.example.com" }, Sensor.Values(output, "hostname"));
