@@ -21,7 +21,7 @@ namespace SCVMMSensor.Config
         /// </summary>
         /// <param name="name">Name of the configuration item. Can be used to get and set value by using the Config Class</param>
         /// <param name="parameterName">Name of the parameter. This'll be used to identify the different arguments</param>
-        /// <param name="description">Description of the argument. У'll be used to create a help message</param>
+        /// <param name="description">Description of the argument. This'll be used to create a help message</param>
         /// <param name="isMandatory">true if there is no default value</param>
         public ConfigItem(string name, string parameterName, string description, bool isMandatory)
         {
@@ -40,7 +40,7 @@ namespace SCVMMSensor.Config
         /// </summary>
         /// <param name="Name">Name of the configuration item. Can be used to get and set value by using the Config Class</param>
         /// <param name="ParameterName">Name of the parameter. This'll be used to identify the different arguments</param>
-        /// <param name="Description">Description of the argument. У'll be used to create a help message</param>
+        /// <param name="Description">Description of the argument. This'll be used to create a help message</param>
         /// <param name="defaultValue">Specifies the value that is to be used if no value for this argument is set</param>
         public ConfigItem(string name, string parameterName, string description, object defaultValue)
             : this(name, parameterName, description, false)

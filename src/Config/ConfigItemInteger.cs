@@ -22,7 +22,7 @@ namespace SCVMMSensor.Config
         /// </summary>
         /// <param name="Name">Name of the configuration item. Can be used to get and set value by using the Config Class</param>
         /// <param name="ParameterName">Name of the parameter. This'll be used to identify the different arguments</param>
-        /// <param name="Description">Description of the argument. У'll be used to create a help message</param>
+        /// <param name="Description">Description of the argument. This'll be used to create a help message</param>
         /// <param name="IsMandatory">true in there is no default value</param>
         public ConfigItemInteger(string name, string parameterName, string description, bool isMandatory)
             : base(name, parameterName, description, isMandatory)
@@ -37,7 +37,7 @@ namespace SCVMMSensor.Config
         /// </summary>
         /// <param name="Name">Name of the configuration item. Can be used to get and set value by using the Config Class</param>
         /// <param name="ParameterName">Name of the parameter. This'll be used to identify the different arguments</param>
-        /// <param name="Description">Description of the argument. У'll be used to create a help message</param>
+        /// <param name="Description">Description of the argument. This'll be used to create a help message</param>
         /// <param name="defaultValue">Specifies the value that is to be used if no value for this argument is set</param>
         public ConfigItemInteger(string name, string parameterName, string description, Int32 defaultValue)
             : base(name, parameterName, description, defaultValue)
