@@ -161,7 +161,7 @@ namespace SCVMMSensor.Config
                 }
             }
 
-            throw new ConfigException((string.Format("Unknown Parametername {0}", parameter)));
+            throw new ConfigException(string.Format("Unknown Parametername {0}", parameter));
         }
 
 
