@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Management.Automation;
@@ -56,7 +55,7 @@ namespace SCVMMSensor
                 // Kerberos authenticates against a host name, so an IP address is replaced by its
                 // reverse-DNS name. A failed lookup is handled by the catch blocks below.
                 if (IPAddress.TryParse((string)Config.Config.Instance["Host"], out ip))
-                    Config.Config.Instance["Host"] = Dns.GetHostEntry(IPAddress.Parse((string)Config.Config.Instance["Host"])).HostName;
+                    Config.Config.Instance["Host"] = Dns.GetHostEntry(ip).HostName;
 
 
                 //Create WSMan Connection Info
@@ -168,7 +167,6 @@ namespace SCVMMSensor
 
         private static void getVMList(Runspace runspace)
         {
-            List<string> hosts = new List<string>();
             // Output is read as two leading lines, then blocks of 6 lines (5 properties and a
             // blank). The loop bound assumes 5 lines outside the blocks, e.g. 17 lines give 2
             // items.
@@ -178,8 +176,6 @@ namespace SCVMMSensor
             Console.WriteLine("<prtg>");
             for (int i = 0; i < ((data.Count() - 5) / 6); i++)
             {
-                if (!(hosts.Contains(data[6 * i + 4].Substring(data[6 * i + 4].IndexOf(':') + 2))))
-                    hosts.Add(data[6 * i + 4].Substring(data[6 * i + 4].IndexOf(':') + 2));
 
                 Console.WriteLine("  <item>");
                 // IndexOf(':') + 2 skips the first colon and the single space after it, so the
@@ -529,7 +525,7 @@ namespace SCVMMSensor
             // Percent is 100 * available / total, e.g. 8589934592 of 34359738368 gives 25. en-US
             // formatting keeps '.' as the decimal point. A zero total yields Infinity or NaN, not
             // an exception.
-            Console.WriteLine("    <value>{0}</value>", (100 * ((double)availMemory / (double)totalMemory)).ToString(new CultureInfo("en-US")));
+            Console.WriteLine("    <value>{0}</value>", (100 * ((double)availMemory / totalMemory)).ToString(new CultureInfo("en-US")));
             Console.WriteLine("  </result>");
             Console.WriteLine("  <result>");
             Console.WriteLine("    <channelid>3</channelid>");
